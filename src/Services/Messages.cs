@@ -9,6 +9,7 @@ public static class Messages
     {
         ["network"] = "Brak połączenia z internetem. Spróbuj ponownie.",
         ["unauthorized"] = "Sesja wygasła. Zaloguj się ponownie.",
+        ["invalid_credentials"] = "Nieprawidłowy e-mail lub hasło.",
         ["staff_inactive"] = "To konto pracownika jest nieaktywne.",
         ["too_many_attempts"] = "Za dużo nieudanych prób. Odczekaj kilka minut.",
         ["scan_invalid"] = "To nie jest karta Alberel Club. Zeskanuj kod QR z aplikacji.",
