@@ -56,6 +56,7 @@ public sealed class ApiTests(StubServer server) : IClassFixture<StubServer>
         Assert.True(await resumed.TryResumeAsync());
         Assert.Equal("Ewa Kasjer", (await resumed.MeAsync())["staff"].Name);
         await resumed.LogoutAsync();
+        await FailsAsync("unauthorized", resumed.MeAsync);
         Assert.False(await new ApiClient(server.Settings).TryResumeAsync());
     }
 
