@@ -150,6 +150,12 @@ public sealed class Stub
 
     private static async Task<JsonObject> Body(HttpContext ctx) => await JsonNode.ParseAsync(ctx.Request.Body) as JsonObject ?? [];
 
+    private static string Text(JsonObject b, string key) => ((string?)b[key] ?? "").Trim();
+
+    /// <summary>Data paragonu w formacie yyyy-MM-dd; null gdy jej nie ma albo jest inna.</summary>
+    private static DateOnly? Date(JsonObject b) =>
+        DateOnly.TryParseExact((string?)b["date"], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) ? date : null;
+
     private static string Bearer(HttpContext ctx) => ctx.Request.Headers.Authorization.ToString().Replace("Bearer ", "");
 
     private static DateOnly Today => DateOnly.FromDateTime(DateTime.Now);
@@ -172,7 +178,7 @@ public sealed class Stub
                 if (!_refresh.Remove((string?)b["refresh_token"] ?? "", out var user)) throw Bad("invalid_grant");
                 return Issue(user);
             }
-            var email = ((string?)b["email"] ?? "").Trim().ToLowerInvariant();
+            var email = Text(b, "email").ToLowerInvariant();
             var failed = _failures.GetValueOrDefault(email);
             if (failed.Count >= 5 && DateTime.UtcNow - failed.At < TimeSpan.FromMinutes(5)) throw new StubError(429, "too_many_attempts");
             var staff = _staff.FirstOrDefault(s => s.Email == email && s.Password == (string?)b["password"]);
@@ -238,11 +244,11 @@ public sealed class Stub
         else
         {
             string card, code;
-            if (b["card_no"] is { } c)
-                (card, code) = (((string?)c ?? "").Trim(), ((string?)b["code"] ?? "").Trim());
+            if (b["card_no"] != null)
+                (card, code) = (Text(b, "card_no"), Text(b, "code"));
             else
             {
-                var scan = ScanForm.Match(((string?)b["scan"] ?? "").Trim());
+                var scan = ScanForm.Match(Text(b, "scan"));
                 if (!scan.Success) throw Bad("scan_invalid");
                 (card, code) = (scan.Groups[1].Value, scan.Groups[2].Value);
             }
@@ -259,12 +265,11 @@ public sealed class Stub
     private object Award(JsonObject b)
     {
         var member = Identified(b);
-        var receiptNo = ((string?)b["receipt_no"] ?? "").Trim();
+        var receiptNo = Text(b, "receipt_no");
         var amount = (int?)b["amount_gr"] ?? 0;
         if (receiptNo.Length == 0) throw Bad("receipt_no_invalid");
         if (amount <= 0 || amount > 100_000_000) throw Bad("amount_invalid");
-        if (!DateOnly.TryParseExact((string?)b["date"], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) || date != Today)
-            throw Bad("receipt_not_today");
+        if (Date(b) is not { } date || date != Today) throw Bad("receipt_not_today");
         if (Receipt(receiptNo, date) != null) throw Conflict("receipt_already_awarded");
         if (_rewardReceipts.Contains((receiptNo, date))) throw Conflict("receipt_reward_used");
         if (amount > 100_000 && !ManagerPin(b)) throw new StubError(403, "manager_required");
@@ -292,16 +297,15 @@ public sealed class Stub
         if (DateTime.UtcNow - hold.At > HoldTime) throw new StubError(410, "reservation_expired");
         Add(new Op { Member = hold.Member, Type = "redeem", Points = -hold.Points, Note = hold.Reward.Name, AvailableAt = DateTime.UtcNow });
         // Paragon z rabatem za nagrodę nie dostaje dziś punktów.
-        _rewardReceipts.Add((((string?)b["receipt_no"] ?? "").Trim(), Today));
+        _rewardReceipts.Add((Text(b, "receipt_no"), Today));
         return new { summary = Summary(hold.Member) };
     }
 
     private object Return(JsonObject b)
     {
-        var receiptNo = ((string?)b["receipt_no"] ?? "").Trim();
+        var receiptNo = Text(b, "receipt_no");
         var amount = (int?)b["amount_gr"] ?? 0;
-        var receipt = DateOnly.TryParseExact((string?)b["date"], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
-            ? Receipt(receiptNo, date) : null;
+        var receipt = Date(b) is { } date ? Receipt(receiptNo, date) : null;
         if (receipt == null) throw NotFound("receipt_not_found");
         if (amount <= 0) throw Bad("amount_invalid");
         if (amount > receipt.AmountGr) throw Bad("amount_exceeds_receipt");
