@@ -397,7 +397,15 @@ public partial class MainWindow : Window
                 return;
             }
 
-            var done = await _api!.RedeemConfirmAsync(redeem.RedemptionId, paragon[0]);
+            PointsResult done;
+            try { done = await _api!.RedeemConfirmAsync(redeem.RedemptionId, paragon[0]); }
+            catch (ApiException)
+            {
+                // A failed confirmation must not leave the points held, so the redemption is
+                // cancelled (a failed cancel changes nothing) and RunAsync shows the confirmation's error.
+                try { await _api!.RedeemCancelAsync(redeem.RedemptionId); } catch (ApiException) { }
+                throw;
+            }
             var clientName = string.IsNullOrEmpty(customer.Member.FirstName) ? "Klient" : customer.Member.FirstName;
             ClearCustomer();
             SetStatus($"✔ {clientName}: {reward.Name} – rabat {discount:N2} zł na paragonie {paragon[0]} "
