@@ -309,8 +309,7 @@ public partial class MainWindow : Window
         // chips that would redeem against someone else.
         if (!ReferenceEquals(_customer, id) || rewards.Count == 0) return; // zdążył wyjść
 
-        var available = id.Summary.Available;
-        RenderRewardHints(rewards, available);
+        RenderRewardHints(rewards, id.Summary.Available);
     }
 
     private void RenderRewardHints(List<Reward> rewards, int available)
@@ -509,8 +508,7 @@ public partial class MainWindow : Window
 
     private void SetOnline(bool online)
     {
-        ConnDot.Fill = new SolidColorBrush(
-            online ? Color.FromRgb(0x3D, 0xD6, 0x8C) : Color.FromRgb(0xFF, 0x6B, 0x5E));
+        ConnDot.Fill = (Brush)FindResource(online ? "Success" : "Danger");
         ConnText.Text = online ? "Połączono" : "Brak połączenia";
     }
 
