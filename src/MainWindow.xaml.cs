@@ -295,7 +295,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Pasywna „strzykawka”: po wczytaniu klienta pokazuje pod kartą punktów, na
+    /// Pasywna podpowiedź: po wczytaniu klienta pokazuje pod kartą punktów, na
     /// co stać go teraz, a gdy na nic – najbliższą nagrodę i ile mu brakuje.
     /// Kliknięcie chipa uruchamia wydanie tej nagrody.
     /// </summary>
@@ -355,9 +355,9 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Flow wydania nagrody: naliczenie → dialog paragonu → potwierdzenie.
-    /// Anulowanie dialogu paragonu cofa naliczenie i zwraca punkty. Używane przez
-    /// przycisk „Wydaj nagrodę” oraz „strzykawkę” (wtedy <paramref name="preselect"/>).
+    /// Flow wydania nagrody: rezerwacja → dialog paragonu → potwierdzenie.
+    /// Anulowanie dialogu paragonu cofa rezerwację i zwraca punkty. Używane przez
+    /// przycisk „Wydaj nagrodę” oraz chipy podpowiedzi (wtedy <paramref name="preselect"/>).
     /// </summary>
     private async Task StartRewardAsync(Reward? preselect)
     {
